@@ -1,0 +1,7 @@
+using System.Windows;
+namespace FenviVo;
+
+
+public partial class App : System.Windows.Application
+{
+}
