@@ -1697,15 +1697,14 @@ public partial class MainWindow : Window
         }
 
         // 4) Um único prompt: o usuário digita o código de pareamento.
-        var code = PromptDialog.Show(
+        var code = AskText(
             "Parear ADB Wi-Fi",
             "Detectei “Depuração sem fio” ativa.\n\n" +
             $"IP Wi-Fi: {ip}\n" +
             $"Porta de pareamento: {pairPort}\n" +
             $"Porta de conexão: {connectPort}\n\n" +
             "Digite o código de pareamento (6 dígitos) exibido no Android:",
-            defaultText: "",
-            maxLen: 12);
+            "");
 
         // An empty or cancelled code skips pairing.
         if (string.IsNullOrWhiteSpace(code))

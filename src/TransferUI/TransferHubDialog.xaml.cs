@@ -3,13 +3,6 @@ using System.Windows.Media;
 
 namespace TransferUI;
 
-public enum TransferHubChoice
-{
-    None = 0,
-    SendToAndroid = 1,
-    ReceiveFromAndroid = 2
-}
-
 public partial class TransferHubDialog : Window
 {
     /// <summary>

@@ -86,9 +86,9 @@ public sealed class TransferServer : IAsyncDisposable
                     // output written to the temp file.
                     var dec = await TransferCrypto.DecryptStreamToFileAsync(
                         input: req.Body,
-                        outputPath: tmpPath,
+                        outFilePath: tmpPath,
                         key32: key,
-                        maxBytes: 200L * 1024L * 1024L,
+                        maxPlainBytes: 200L * 1024L * 1024L,
                         ct: req.HttpContext.RequestAborted);
 
                     // The checksum header is optional. When present it is trimmed and compared as

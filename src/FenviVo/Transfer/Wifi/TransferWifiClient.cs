@@ -390,10 +390,10 @@ namespace FenviVo.Transfer.Wifi
 
                 await using var net = await resp.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false);
                 var dec = await TransferCrypto.DecryptStreamToFileAsync(
-                    inStream: net,
-                    outPath: tmpPath,
+                    input: net,
+                    outFilePath: tmpPath,
                     key32: session.Key32,
-                    maxBytes: 200L * 1024 * 1024,
+                    maxPlainBytes: 200L * 1024 * 1024,
                     ct: cts.Token).ConfigureAwait(false);
 
                 // The size header wins. The offer size is used only when it is above zero. With no
