@@ -1,13 +1,7 @@
 // Stand-in for the phone app's agent service (reached by the desktop through the adb forward), for
 // the tests: the paths AgentClient calls, the session binding, and what a person does on the phone.
-using System.Net;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 namespace Phone;
 
@@ -32,10 +26,7 @@ public sealed class AgentStandIn : IAsyncDisposable
 
     private AgentStandIn()
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0));
-        _app = builder.Build();
+        _app = LoopbackApp.Create();
 
         // Once a master is bound, only its token and session id get through (health answers anyone).
         _app.Use(async (ctx, next) =>
@@ -92,9 +83,7 @@ public sealed class AgentStandIn : IAsyncDisposable
     public static async Task<AgentStandIn> StartAsync()
     {
         var agent = new AgentStandIn();
-        await agent._app.StartAsync();
-        var address = agent._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        agent.Port = new Uri(address).Port;
+        agent.Port = await LoopbackApp.StartAsync(agent._app);
         return agent;
     }
 
