@@ -51,7 +51,6 @@ public sealed class AgentClient
     /// <summary>Devolve o corpo da resposta 2xx, ou null em qualquer falha.</summary>
     private async Task<string?> TrySendAsync(HttpMethod method, int port, string path, object? json = null)
     {
-        if (port <= 0 || port > 65535) return null;
         try
         {
             using var req = new HttpRequestMessage(method, $"http://127.0.0.1:{port}{path}");
