@@ -37,6 +37,8 @@ public sealed class TransferStandIn : IAsyncDisposable
     public ConcurrentBag<string> AckedFileIds { get; } = new();
     /// <summary>Files the desktop uploaded into the phone's inbox, by name.</summary>
     public ConcurrentDictionary<string, byte[]> Inbox { get; } = new();
+    /// <summary>Set by a test: uploads are answered 200 with ok=false and no error text.</summary>
+    public bool RefusesUploads { get; set; }
 
     private TransferStandIn(string token, OfferFile[] files)
     {
@@ -101,6 +103,7 @@ public sealed class TransferStandIn : IAsyncDisposable
         _app.MapPost(offerPath + "/inbox/upload", async (HttpContext ctx) =>
         {
             if (!TryKey(ctx, out var key)) return Results.StatusCode(401);
+            if (RefusesUploads) return Results.Json(new { ok = false });
             var name = ctx.Request.Headers["X-Bralenor-Name"].ToString();
             var body = new MemoryStream();
             await ctx.Request.Body.CopyToAsync(body);

@@ -22,7 +22,7 @@ public class TransferServerTests
         new(deviceId, Convert.ToBase64String(new byte[48]), DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, "Galaxy S23");
 
     [Fact]
-    public async Task Health_answers_and_the_server_stops_and_starts_again()
+    public async Task Health_answers_the_server_stops_and_starts_again_and_a_busy_port_fails_the_start()
     {
         await using var server = new TransferServer(new TransferPairingStore(TestEnv.NewDir()));
         using var http = new HttpClient();
@@ -38,6 +38,15 @@ public class TransferServerTests
             Assert.False(server.IsRunning);
             await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync($"http://127.0.0.1:{port}/transfer/v1/health"));
         }
+
+        var busy = new TcpListener(IPAddress.Any, FreeTcpPort());
+        busy.Start();
+        try
+        {
+            await Assert.ThrowsAsync<IOException>(() => server.StartAsync(((IPEndPoint)busy.LocalEndpoint).Port));
+            Assert.False(server.IsRunning);
+        }
+        finally { busy.Stop(); }
     }
 
     [Fact]
@@ -67,10 +76,11 @@ public class TransferServerTests
         Assert.Equal((400, "missing_file_name"), await Upload("dev-1", null));
         Assert.Equal((401, "not_paired"), await Upload("dev-2", "setup.exe"));
         Assert.Equal((415, "file_not_supported"), await Upload("DEV-1", "setup.exe"));
+        Assert.Equal((415, "file_not_supported"), await Upload("dev-1", "setup.exe."));
     }
 
     [Fact]
-    public void PairingStore_finds_a_device_in_any_case_from_a_new_store_and_removes_it()
+    public void PairingStore_finds_a_device_in_any_case_from_a_new_store_and_removes_it_and_keeps_an_unreadable_file()
     {
         var dir = TestEnv.NewDir();
         new TransferPairingStore(dir).Upsert(Pairing("Phone-ABC"));
@@ -81,5 +91,10 @@ public class TransferServerTests
 
         Assert.True(store.Remove("PHONE-abc"));
         Assert.False(new TransferPairingStore(dir).TryGet("Phone-ABC", out _));
+
+        var file = Path.Combine(dir, "pairings.json");
+        File.WriteAllText(file, "[{\"deviceId\":");
+        Assert.ThrowsAny<JsonException>(() => store.Upsert(Pairing("Phone-XYZ")));
+        Assert.Equal("[{\"deviceId\":", File.ReadAllText(file));
     }
 }

@@ -97,7 +97,7 @@ public class TransferWifiTests
     }
 
     [Fact]
-    public async Task Send_uploads_each_file_encrypted_and_refuses_an_empty_one_before_any_request()
+    public async Task Send_uploads_each_file_encrypted_refuses_an_empty_one_before_any_request_and_reports_a_refusal()
     {
         await using var phone = await TransferStandIn.StartAsync("482913");
         var client = new TransferWifiClient(new Uri($"http://127.0.0.1:{phone.Port}/"));
@@ -119,6 +119,10 @@ public class TransferWifiTests
         var requests = phone.Requests.Count;
         Assert.False((await client.UploadEncryptToAndroidInboxAsync(session, empty)).ok);
         Assert.Equal(requests, phone.Requests.Count);
+
+        phone.RefusesUploads = true;
+        Assert.False((await client.UploadEncryptToAndroidInboxAsync(session, Path.Combine(dir, "audio.m4a"))).ok);
+        Assert.Contains("recusado", client.LastError);
     }
 
     [Fact]
@@ -169,12 +173,13 @@ public class TransferWifiTests
     }
 
     [Fact]
-    public void Inbox_gives_a_second_file_of_the_same_name_a_number()
+    public void Inbox_gives_a_second_file_of_the_same_name_a_number_and_keeps_a_dots_category_inside()
     {
         var name = $"recibo-{Guid.NewGuid():N}.pdf";
         var first = TransferInbox.ResolveFinalPath("docs", name);
         File.WriteAllText(first, "1");
         Assert.Equal(Path.Combine(TransferInbox.RootPath, "Documentos", Path.GetFileNameWithoutExtension(name) + " (2).pdf"),
             TransferInbox.ResolveFinalPath("docs", name));
+        Assert.Equal(Path.Combine(TransferInbox.RootPath, "Outros"), TransferInbox.ResolveCategoryPath(" .. "));
     }
 }

@@ -55,6 +55,8 @@ namespace FenviVo.Transfer
             var safe = sb.ToString().Trim();
             if (safe.Length == 0) safe = "Outros";
             if (safe.Length > 40) safe = safe[..40].Trim();
+            // Um nome só de pontos e espaços ("." ou "..") apontaria para a raiz do Inbox ou para fora dela.
+            if (safe.Trim('.', ' ').Length == 0) safe = "Outros";
             return safe;
         }
 

@@ -103,7 +103,8 @@ namespace FenviVo.Transfer
 
             lock (_gate)
             {
-                var all = LoadUnsafe();
+                // A file that cannot be read throws here, so the save below never replaces it.
+                var all = LoadUnsafe(throwOnError: true);
                 int idx = all.FindIndex(p => string.Equals(p.DeviceId, pairing.DeviceId, StringComparison.OrdinalIgnoreCase));
 
                 if (idx >= 0)
@@ -141,7 +142,7 @@ namespace FenviVo.Transfer
             }
         }
 
-        private List<TransferPairing> LoadUnsafe()
+        private List<TransferPairing> LoadUnsafe(bool throwOnError = false)
         {
             try
             {
@@ -152,7 +153,7 @@ namespace FenviVo.Transfer
                 var list = JsonSerializer.Deserialize<List<TransferPairing>>(json, JsonOpts);
                 return list ?? new List<TransferPairing>();
             }
-            catch
+            catch when (!throwOnError)
             {
                 return new List<TransferPairing>();
             }

@@ -99,9 +99,15 @@ public sealed class TransferServer : IAsyncDisposable
                         return JsonError(400, "sha256_mismatch", new { expected = expectedSha, actual = dec.Sha256Hex });
                     }
 
-                    // With overwrite false, a file that appeared at finalPath after it was chosen
-                    // makes this throw, and the request ends as server_error 500.
-                    File.Move(tmpPath, finalPath, overwrite: false);
+                    // With overwrite false, a file that appeared at finalPath after it was chosen (a
+                    // concurrent upload of the same name) makes this throw: the next free name is
+                    // chosen then.
+                    try { File.Move(tmpPath, finalPath, overwrite: false); }
+                    catch (IOException) when (File.Exists(finalPath))
+                    {
+                        finalPath = ResolveNonClobberPath(Path.Combine(outDir, safeName));
+                        File.Move(tmpPath, finalPath, overwrite: false);
+                    }
 
                     return Results.Json(new
                     {
@@ -137,11 +143,20 @@ public sealed class TransferServer : IAsyncDisposable
 
         _app = app;
 
+        // Taken before the run, which disposes the app when its start fails.
+        var started = app.Lifetime.ApplicationStarted;
+
         // Run in background
         _runTask = app.RunAsync(ct);
 
-        // Wait briefly to ensure binding started
-        await Task.Delay(50, ct);
+        // Waits until Kestrel listens, or until the start fails (a port in use, say): then the
+        // fault is thrown here and IsRunning turns false.
+        await Task.WhenAny(_runTask, Task.Delay(Timeout.Infinite, started));
+        if (_runTask.IsCompleted)
+        {
+            _app = null;
+            await _runTask;
+        }
     }
 
     public async Task StopAsync(CancellationToken ct = default)
@@ -226,9 +241,10 @@ public sealed class TransferServer : IAsyncDisposable
 
     private static string ClassifyCategory(string fileName)
     {
-        // The extension is taken without its dot and lowercased. A name without an extension gives
-        // "" and lands in Outros.
-        var ext = Path.GetExtension(fileName)?.TrimStart('.').ToLowerInvariant() ?? "";
+        // The extension is taken without its dot and lowercased, after trailing dots and spaces,
+        // which Windows drops from a file name, so "setup.exe." is read as exe. A name without an
+        // extension gives "" and lands in Outros.
+        var ext = Path.GetExtension(fileName.TrimEnd('.', ' '))?.TrimStart('.').ToLowerInvariant() ?? "";
         var exe = new[] { "exe", "msi", "com", "bat", "cmd", "ps1", "vbs", "js", "jar", "apk", "aab" };
         if (!string.IsNullOrEmpty(ext) && exe.Contains(ext)) return "BLOCKED";
 

@@ -565,11 +565,10 @@ namespace FenviVo.Transfer.Wifi
                         var bytes = dto.bytes > 0 ? dto.bytes : fi.Length;
                         return (true, remote, sha, bytes);
                     }
-                    // A body with ok=false but no error text falls through to the default success
-                    // below.
-                    if (dto != null && !dto.ok && !string.IsNullOrWhiteSpace(dto.error))
+                    // A body with ok=false is a refusal, with or without error text.
+                    if (dto != null && !dto.ok)
                     {
-                        SetError("Upload recusado: " + dto.error);
+                        SetError("Upload recusado: " + (string.IsNullOrWhiteSpace(dto.error) ? "sem motivo informado" : dto.error));
                         return (false, null, shaHex, fi.Length);
                     }
                 }
@@ -789,6 +788,7 @@ namespace FenviVo.Transfer.Wifi
 
         /// <summary>
         /// Segredo ECDH bruto = X da curva (NCryptDeriveKey com RAW_SECRET). Evita SHA-256 do SecretAgreement.
+        /// RAW_SECRET devolve o X em little-endian; é invertido para o big-endian que o Android usa.
         /// </summary>
         private static class CngRawSecret
         {
@@ -846,6 +846,7 @@ namespace FenviVo.Transfer.Wifi
                     if (written > 0 && written != buffer.Length)
                         Array.Resize(ref buffer, written);
 
+                    Array.Reverse(buffer);
                     return buffer;
                 }
                 finally

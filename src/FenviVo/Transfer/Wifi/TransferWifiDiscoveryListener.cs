@@ -46,7 +46,7 @@ namespace FenviVo.Transfer.Wifi
         public void Start()
         {
             // Start does nothing while a token source exists, so a second call cannot bind the
-            // ports twice. Dispose clears the field.
+            // ports twice. Dispose, and a Start that could bind neither port, clear the field.
             if (_cts != null) return;
 
             _cts = new CancellationTokenSource();
@@ -58,7 +58,11 @@ namespace FenviVo.Transfer.Wifi
             // Start fails only when neither port could be bound. One working socket is enough to
             // receive offers.
             if (_udpPrimary == null && _udpFallback == null)
+            {
+                _cts.Dispose();
+                _cts = null;
                 throw new InvalidOperationException($"Falha ao bind UDP discovery em {_portPrimary} e {_portFallback}.");
+            }
 
             if (_udpPrimary != null)
                 _loopPrimary = Task.Run(() => ReceiveLoop(_udpPrimary, _cts.Token));
