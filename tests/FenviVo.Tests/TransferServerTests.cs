@@ -39,7 +39,7 @@ public class TransferServerTests
             await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync($"http://127.0.0.1:{port}/transfer/v1/health"));
         }
 
-        var busy = new TcpListener(IPAddress.Any, FreeTcpPort());
+        var busy = new TcpListener(IPAddress.Any, 0);
         busy.Start();
         try
         {
