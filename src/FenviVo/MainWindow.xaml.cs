@@ -1764,7 +1764,7 @@ public partial class MainWindow : Window
         {
             await PrepareAdbWifiAssistedBestEffortAsync(dev);
 
-            // NOVO: protocolo com token + sessionId por sessão
+            // Protocolo com token + sessionId por sessão
             _sessionToken = NewSessionToken();
             // A new token and session id are made on every connect and set on the agent client
             // before the first call, so all later requests carry them.
@@ -1856,7 +1856,7 @@ public partial class MainWindow : Window
             StopAgentPolling();
             StopTelemetryPolling();
 
-            // (MVP) Tenta avisar o Android que a sessão encerrou (best-effort).
+            // Tenta avisar o Android que a sessão encerrou (best-effort).
             // Isso ajuda o Android a não manter stopRequested/selectedProfileId presos quando o polling
             // ainda não detectou o encerramento do scrcpy.
             if (_agentLocalPort > 0)
@@ -2257,7 +2257,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            // Extra: evita watchdog reagir tarde demais
+            // Evita watchdog reagir tarde demais
             var until = DateTime.UtcNow.AddSeconds(2);
             // After the restart, on success or failure, the ignore window lasts at least two more
             // seconds. It only grows here, never shrinks. Example: the window was opened at t=0 to

@@ -1,4 +1,3 @@
-// File: Transfer/TransferCrypto.cs
 using System;
 using System.Buffers;
 using System.Buffers.Binary;

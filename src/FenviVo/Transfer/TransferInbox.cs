@@ -1,4 +1,3 @@
-// File: Transfer/TransferInbox.cs
 using System;
 using System.IO;
 using System.Linq;

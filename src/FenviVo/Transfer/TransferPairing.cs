@@ -1,4 +1,3 @@
-// File: Transfer/TransferPairing.cs
 using System;
 using System.Collections.Generic;
 using System.IO;
