@@ -33,12 +33,12 @@ public partial class MainWindow : Window
     private bool _sendToAndroidBusy;
 
     // Porta padrão do servidor Wi‑Fi do Nublóid Plus (Android) — usada no assist manual (pareamento por QR)
-    private const int TransferWifiDefaultPort = 27194;
+    private const int TransferWifiDefaultPort = TransferWifiConstants.DefaultLanPort;
 
     // Porta "well-known" do discovery (broadcast) no MESMO Wi‑Fi — mantida como default para compat
-    private const int TransferWifiDiscoveryPort = 27195;
+    private const int TransferWifiDiscoveryPort = TransferWifiConstants.DefaultUdpPort;
     //Backward-compat: Android dev (1.2.3-dev) may still send discovery on 27194
-    private const int TransferWifiDiscoveryPortLegacy = 27194;
+    private const int TransferWifiDiscoveryPortLegacy = TransferWifiConstants.LegacyUdpPort;
 
     private enum TransferHubChoice
     {

@@ -20,7 +20,7 @@ namespace FenviVo.Transfer
 
         private const int NonceSize = 12; // AES-GCM standard nonce size
         private const int TagSize = 16;   // 128-bit tag
-        private const int DefaultChunkSize = 256 * 1024;
+        private const int DefaultChunkSize = TransferConstants.ChunkSize;
 
         public static async Task EncryptStreamAsync(
             Stream input,

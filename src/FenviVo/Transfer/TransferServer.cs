@@ -88,7 +88,7 @@ public sealed class TransferServer : IAsyncDisposable
                         input: req.Body,
                         outFilePath: tmpPath,
                         key32: key,
-                        maxPlainBytes: 200L * 1024L * 1024L,
+                        maxPlainBytes: TransferConstants.MaxFileBytes,
                         ct: req.HttpContext.RequestAborted);
 
                     // The checksum header is optional. When present it is trimmed and compared as

@@ -393,7 +393,7 @@ namespace FenviVo.Transfer.Wifi
                     input: net,
                     outFilePath: tmpPath,
                     key32: session.Key32,
-                    maxPlainBytes: 200L * 1024 * 1024,
+                    maxPlainBytes: TransferConstants.MaxFileBytes,
                     ct: cts.Token).ConfigureAwait(false);
 
                 // The size header wins. The offer size is used only when it is above zero. With no
@@ -508,10 +508,9 @@ namespace FenviVo.Transfer.Wifi
                 SetError("Upload: arquivo vazio");
                 return (false, null, null, 0);
             }
-            const long MaxBytes = 200L * 1024 * 1024;
-            if (fi.Length > MaxBytes)
+            if (fi.Length > TransferConstants.MaxFileBytes)
             {
-                SetError($"Upload: arquivo excede limite ({fi.Length} > {MaxBytes})");
+                SetError($"Upload: arquivo excede limite ({fi.Length} > {TransferConstants.MaxFileBytes})");
                 return (false, null, null, 0);
             }
 
@@ -648,7 +647,7 @@ namespace FenviVo.Transfer.Wifi
             protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context)
             {
                 await using var fs = new FileStream(_filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                await TransferCrypto.EncryptStreamAsync(fs, stream, _key32, chunkSize: 256 * 1024, _ct).ConfigureAwait(false);
+                await TransferCrypto.EncryptStreamAsync(fs, stream, _key32, chunkSize: TransferConstants.ChunkSize, _ct).ConfigureAwait(false);
             }
         }
 

@@ -40,7 +40,7 @@ namespace FenviVo.Transfer.Wifi
         {
             _portPrimary = port;
             // fallback complementar (ajuda no teste de 2x: um ouvinte em 27194 e o outro cai pra 27195)
-            _portFallback = port == TransferWifiConstants.LegacyUdpPort ? 27195 : TransferWifiConstants.LegacyUdpPort;
+            _portFallback = port == TransferWifiConstants.LegacyUdpPort ? TransferWifiConstants.DefaultUdpPort : TransferWifiConstants.LegacyUdpPort;
         }
 
         public void Start()
