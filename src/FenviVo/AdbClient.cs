@@ -494,7 +494,7 @@ public sealed class AdbClient
             return null;
 
         // Non-numeric output yields null. Range checks are left to the callers.
-        return int.TryParse(s.Trim(), out var port) ? (int?)port : null;
+        return int.TryParse(s.Trim(), out var port) ? port : null;
     }
 
     private static int? TryParsePortFromStdout(string? stdout)
